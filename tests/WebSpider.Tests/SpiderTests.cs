@@ -34,7 +34,7 @@ namespace WebSpider.Tests
         [Fact]
         public void DownloadsEveryFullSizePictureIntoItsCategoryFolder()
         {
-            WaitFor(StartBlog(Site), "Sample blog proxy on");
+            StartBlog(Site);
             Process spider = StartSpider();
             WaitFor(spider, Closing);
             Assert.Contains("Url:http://sampleblog.example/blog-category-1.html        Folder Name:风景", Output(spider));
@@ -51,15 +51,16 @@ namespace WebSpider.Tests
             string site = Path.Combine(work, "site");
             foreach (string file in Directory.GetFiles(Site, "*", SearchOption.AllDirectories))
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(site + file.Substring(Site.Length))!);
-                File.Copy(file, site + file.Substring(Site.Length));
+                string copy = site + file.Substring(Site.Length);
+                Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+                File.Copy(file, copy);
             }
             string missing = Path.Combine(site, "images/d/a/y/sampleblog/20170903_080000_104.jpg");
             File.Move(missing, missing + ".away");
             Process spider = StartSpider();
             WaitFor(spider, "开始抓取图片...");
             Thread.Sleep(2000); // the category fetches fail while the blog is down
-            WaitFor(StartBlog(site), "Sample blog proxy on");
+            StartBlog(site);
             WaitFor(spider, "20170903_080000_104.jpg下载失败了");
             File.Move(missing + ".away", missing);
             WaitFor(spider, Closing);
@@ -84,9 +85,9 @@ namespace WebSpider.Tests
             }
         }
 
-        private Process StartBlog(string site)
+        private void StartBlog(string site)
         {
-            return Start("dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "SampleBlog.dll"), port.ToString(), site, Path.Combine(work, "blog.pem") });
+            WaitFor(Start("dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "SampleBlog.dll"), port.ToString(), site, Path.Combine(work, "blog.pem") }), "Sample blog proxy on");
         }
 
         private Process StartSpider()
