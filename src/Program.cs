@@ -17,6 +17,7 @@ namespace WebSpider
             FileStream fileStream = File.OpenRead("C:/Users/Dalnoren/Desktop/getUrls.txt");
             StreamReader streamReader = new StreamReader(fileStream);
             string html = streamReader.ReadToEnd();
+            streamReader.Close();
             List<SubIndex> subIndices = new List<SubIndex>();
             int num = 0;
             int num2 = 0;
@@ -41,7 +42,8 @@ namespace WebSpider
             {
                 Url url;
                 url.url = "http://sampleblog.example/" + html.Substring(subIndices[i].urlFirstIndex, subIndices[i].urlLastIndex - subIndices[i].urlFirstIndex + 1);
-                url.name = html.Substring(subIndices[i].nameFirstIndex, subIndices[i].nameLastIndex - subIndices[i].nameFirstIndex + 1);
+                // The name becomes a folder name, so characters that a file name can't hold turn into '_'.
+                url.name = string.Join("_", html.Substring(subIndices[i].nameFirstIndex, subIndices[i].nameLastIndex - subIndices[i].nameFirstIndex + 1).Split(Path.GetInvalidFileNameChars()));
                 urls.Add(url);
             }
             Console.ForegroundColor = ConsoleColor.Yellow;
@@ -84,8 +86,9 @@ namespace WebSpider
             var response = new Picture();
             response = (Picture)obj;
             string htmlCode;
-            // Any failure restarts the whole category from its first page, with no limit on
-            // attempts, so a permanently failing URL keeps this work item busy forever.
+            // Any failure restarts the whole category from its first page a second later; after
+            // ten failed attempts the category is given up.
+            int failures = 0;
             while (true)
             {
                 try
@@ -95,6 +98,7 @@ namespace WebSpider
                     Stream stream = response1.GetResponseStream();
                     var reader = new StreamReader(stream, Encoding.UTF8);
                     htmlCode = reader.ReadToEnd();
+                    response1.Close();
                     int pageTurning = 1;
                     while (true)
                     {   
@@ -118,6 +122,7 @@ namespace WebSpider
                         stream = response1.GetResponseStream();
                         reader = new StreamReader(stream, Encoding.UTF8);
                         string htmlCodeNew = reader.ReadToEnd();
+                        response1.Close();
                         htmlCode += htmlCodeNew;
                         pageTurning++;
                     }
@@ -125,6 +130,14 @@ namespace WebSpider
                 }
                 catch
                 {
+                    if (++failures == 10)
+                    {
+                        Console.ForegroundColor = ConsoleColor.Red;
+                        Console.WriteLine(response.sourseUrl + "抓取失败了QwQ");
+                        Console.ForegroundColor = ConsoleColor.Green;
+                        return;
+                    }
+                    Thread.Sleep(1000);
                     continue;
                 }
             }
@@ -158,8 +171,8 @@ namespace WebSpider
             WebClient wcDownloader = new WebClient();
             for (int i = 0; i < imglinks.Count; i++)
             {
-                // Retries the same file with no limit until it succeeds; a permanently broken link
-                // blocks the rest of this category.
+                // Retries the same file a second later; after ten failed attempts it is skipped.
+                failures = 0;
                 while (true)
                 {
                     try
@@ -175,12 +188,18 @@ namespace WebSpider
                     catch
                     {
                         Console.ForegroundColor = ConsoleColor.Red;
-                        Console.WriteLine(Path.GetFileName(imglinks[i]) + "下载失败了QwQ 稍后会重新下载");
+                        Console.WriteLine(Path.GetFileName(imglinks[i]) + (++failures < 10 ? "下载失败了QwQ 稍后会重新下载" : "下载失败了QwQ"));
                         Console.ForegroundColor = ConsoleColor.Green;
+                        if (failures == 10)
+                        {
+                            break;
+                        }
+                        Thread.Sleep(1000);
                         continue;
                     }
                 } 
             }
+            wcDownloader.Dispose();
         }
         private class Picture
         {

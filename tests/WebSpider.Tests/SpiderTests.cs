@@ -48,13 +48,7 @@ namespace WebSpider.Tests
         [Fact]
         public void RetriesFailedCategoryFetchesAndDownloads()
         {
-            string site = Path.Combine(work, "site");
-            foreach (string file in Directory.GetFiles(Site, "*", SearchOption.AllDirectories))
-            {
-                string copy = site + file.Substring(Site.Length);
-                Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
-                File.Copy(file, copy);
-            }
+            string site = CopySite();
             string missing = Path.Combine(site, "images/d/a/y/sampleblog/20170903_080000_104.jpg");
             File.Move(missing, missing + ".away");
             Process spider = StartSpider();
@@ -67,7 +61,33 @@ namespace WebSpider.Tests
             AssertPictures(site);
         }
 
-        private void AssertPictures(string site)
+        [Fact]
+        public void GivesUpOnACategoryOrPictureThatKeepsFailing()
+        {
+            string site = CopySite();
+            File.Delete(Path.Combine(site, "images/d/a/y/sampleblog/20170901_080000_101.jpg"));
+            File.AppendAllText(Path.Combine(work, "C:/Users/Dalnoren/Desktop/getUrls.txt"), "<a href=\"blog-category-3.html\">Gone (1)</a>");
+            StartBlog(site);
+            Process spider = StartSpider();
+            WaitFor(spider, Closing);
+            Assert.Contains("http://sampleblog.example/blog-category-3.html抓取失败了QwQ", Output(spider));
+            Assert.Contains("20170901_080000_101.jpg下载失败了QwQ" + Environment.NewLine, Output(spider));
+            AssertPictures(site, "20170901_080000_101.jpg");
+        }
+
+        private string CopySite()
+        {
+            string site = Path.Combine(work, "site");
+            foreach (string file in Directory.GetFiles(Site, "*", SearchOption.AllDirectories))
+            {
+                string copy = site + file.Substring(Site.Length);
+                Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+                File.Copy(file, copy);
+            }
+            return site;
+        }
+
+        private void AssertPictures(string site, params string[] lost)
         {
             var folders = new Dictionary<string, string[]>
             {
@@ -77,7 +97,7 @@ namespace WebSpider.Tests
             foreach (var folder in folders)
             {
                 string[] files = Directory.GetFiles(Path.Combine(work, "C:/Users/Dalnoren/Pictures/爬虫抓图", folder.Key));
-                Assert.Equal(folder.Value, files.Select(Path.GetFileName).OrderBy(name => name, StringComparer.Ordinal));
+                Assert.Equal(folder.Value.Except(lost), files.Select(Path.GetFileName).OrderBy(name => name, StringComparer.Ordinal));
                 foreach (string file in files)
                 {
                     Assert.Equal(File.ReadAllBytes(Path.Combine(site, "images/d/a/y/sampleblog", Path.GetFileName(file))), File.ReadAllBytes(file));
