@@ -10,6 +10,9 @@ namespace WebSpider
 {
     internal class Program
     {
+        // A failed category fetch or download is given up after this many attempts.
+        private const int Attempts = 10;
+
         private static void Main(string[] args)
         {
             Console.ForegroundColor = ConsoleColor.Green;
@@ -86,8 +89,8 @@ namespace WebSpider
             var response = new Picture();
             response = (Picture)obj;
             string htmlCode;
-            // Any failure restarts the whole category from its first page a second later; after
-            // ten failed attempts the category is given up.
+            // Any failure restarts the whole category from its first page a second later, until
+            // Attempts have failed.
             int failures = 0;
             while (true)
             {
@@ -130,7 +133,7 @@ namespace WebSpider
                 }
                 catch
                 {
-                    if (++failures == 10)
+                    if (++failures == Attempts)
                     {
                         Console.ForegroundColor = ConsoleColor.Red;
                         Console.WriteLine(response.sourseUrl + "抓取失败了QwQ");
@@ -171,7 +174,7 @@ namespace WebSpider
             WebClient wcDownloader = new WebClient();
             for (int i = 0; i < imglinks.Count; i++)
             {
-                // Retries the same file a second later; after ten failed attempts it is skipped.
+                // Retries the same file a second later; after Attempts failures it is skipped.
                 failures = 0;
                 while (true)
                 {
@@ -188,9 +191,9 @@ namespace WebSpider
                     catch
                     {
                         Console.ForegroundColor = ConsoleColor.Red;
-                        Console.WriteLine(Path.GetFileName(imglinks[i]) + (++failures < 10 ? "下载失败了QwQ 稍后会重新下载" : "下载失败了QwQ"));
+                        Console.WriteLine(Path.GetFileName(imglinks[i]) + (++failures < Attempts ? "下载失败了QwQ 稍后会重新下载" : "下载失败了QwQ"));
                         Console.ForegroundColor = ConsoleColor.Green;
-                        if (failures == 10)
+                        if (failures == Attempts)
                         {
                             break;
                         }
