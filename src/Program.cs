@@ -22,26 +22,26 @@ namespace WebSpider
             string html = streamReader.ReadToEnd();
             streamReader.Close();
             List<SubIndex> subIndices = new List<SubIndex>();
-            int num = 0;
-            int num2 = 0;
+            int linkCount = 0;
+            int linkIndex = 0;
             SubIndex subIndex;
             // Each "blog-category-" occurrence is taken as the start of a link. The URL runs up to
             // the next quote, and the name starts three characters after the URL ends and runs up
             // to the following " (". A page that breaks this layout makes IndexOf return -1 and
             // gives bad ranges to Substring.
-            while (html.IndexOf("blog-category-", num2 + 1) != -1)
+            while (html.IndexOf("blog-category-", linkIndex + 1) != -1)
             {
-                num++;
-                num2 = html.IndexOf("blog-category-", num2 + 1);
+                linkCount++;
+                linkIndex = html.IndexOf("blog-category-", linkIndex + 1);
                 // SubIndex is a struct, so Add stores a copy and reusing the one local is fine.
-                subIndex.urlFirstIndex = num2;
-                subIndex.urlLastIndex = html.IndexOf("\"", num2) - 1;
+                subIndex.urlFirstIndex = linkIndex;
+                subIndex.urlLastIndex = html.IndexOf("\"", linkIndex) - 1;
                 subIndex.nameFirstIndex = subIndex.urlLastIndex + 3;
                 subIndex.nameLastIndex = html.IndexOf(" (", subIndex.nameFirstIndex) - 1;
                 subIndices.Add(subIndex);
             }
             var urls = new List<Url>();
-            for (int i = 0; i < num; i++)
+            for (int i = 0; i < linkCount; i++)
             {
                 Url url;
                 url.url = "http://sampleblog.example/" + html.Substring(subIndices[i].urlFirstIndex, subIndices[i].urlLastIndex - subIndices[i].urlFirstIndex + 1);
@@ -50,7 +50,7 @@ namespace WebSpider
                 urls.Add(url);
             }
             Console.ForegroundColor = ConsoleColor.Yellow;
-            for (int i = 0; i < num; i++)
+            for (int i = 0; i < linkCount; i++)
             {
                 Console.WriteLine("Url:{0}        Folder Name:{1}", urls[i].url, urls[i].name);
             }
@@ -61,7 +61,7 @@ namespace WebSpider
             // the rest wait in the queue.
             ThreadPool.SetMinThreads(1, 1);
             ThreadPool.SetMaxThreads(10, 10);
-            for (int i = 0; i < num; i++)
+            for (int i = 0; i < linkCount; i++)
             {
                 ThreadPool.QueueUserWorkItem(PickPictures, new Picture { sourseUrl = urls[i].url, saveDirectory = urls[i].name });
             }
