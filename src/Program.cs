@@ -86,8 +86,7 @@ namespace WebSpider
 
         private static void PickPictures(object obj)
         {
-            var response = new Picture();
-            response = (Picture)obj;
+            var picture = (Picture)obj;
             string htmlCode;
             // Any failure restarts the whole category from its first page a second later, until
             // Attempts have failed.
@@ -96,12 +95,12 @@ namespace WebSpider
             {
                 try
                 {
-                    WebRequest request = WebRequest.Create(response.sourseUrl);
-                    WebResponse response1 = request.GetResponse();
-                    Stream stream = response1.GetResponseStream();
+                    WebRequest request = WebRequest.Create(picture.sourseUrl);
+                    WebResponse response = request.GetResponse();
+                    Stream stream = response.GetResponseStream();
                     var reader = new StreamReader(stream, Encoding.UTF8);
                     htmlCode = reader.ReadToEnd();
-                    response1.Close();
+                    response.Close();
                     int pageTurning = 1;
                     while (true)
                     {   
@@ -113,19 +112,19 @@ namespace WebSpider
                             break;
                         }
                         htmlCode = htmlCode.Replace("次のページへ移動する", string.Empty);
-                        int x = Path.GetFileName(response.sourseUrl).LastIndexOf("-") + 1;
-                        int y = Path.GetFileName(response.sourseUrl).LastIndexOf(".") - 1;
+                        int x = Path.GetFileName(picture.sourseUrl).LastIndexOf("-") + 1;
+                        int y = Path.GetFileName(picture.sourseUrl).LastIndexOf(".") - 1;
                         // The category id is the text between the last '-' and the last '.' of the
                         // source file name; for "blog-category-12.html" that gives "12", so the
                         // request goes to "category12-1.html", then "category12-2.html", and so
                         // on.
-                        string newUrl = "http://sampleblog.example/category" + Path.GetFileName(response.sourseUrl).Substring(x, y - x + 1) + "-" + pageTurning + ".html";
+                        string newUrl = "http://sampleblog.example/category" + Path.GetFileName(picture.sourseUrl).Substring(x, y - x + 1) + "-" + pageTurning + ".html";
                         request = WebRequest.Create(newUrl);
-                        response1 = request.GetResponse();
-                        stream = response1.GetResponseStream();
+                        response = request.GetResponse();
+                        stream = response.GetResponseStream();
                         reader = new StreamReader(stream, Encoding.UTF8);
                         string htmlCodeNew = reader.ReadToEnd();
-                        response1.Close();
+                        response.Close();
                         htmlCode += htmlCodeNew;
                         pageTurning++;
                     }
@@ -136,7 +135,7 @@ namespace WebSpider
                     if (++failures == Attempts)
                     {
                         Console.ForegroundColor = ConsoleColor.Red;
-                        Console.WriteLine(response.sourseUrl + "抓取失败了QwQ");
+                        Console.WriteLine(picture.sourseUrl + "抓取失败了QwQ");
                         Console.ForegroundColor = ConsoleColor.Green;
                         return;
                     }
@@ -170,7 +169,7 @@ namespace WebSpider
                     i--;
                 }
             }
-            Directory.CreateDirectory("C:/Users/Dalnoren/Pictures/爬虫抓图/" + response.saveDirectory);
+            Directory.CreateDirectory("C:/Users/Dalnoren/Pictures/爬虫抓图/" + picture.saveDirectory);
             WebClient wcDownloader = new WebClient();
             for (int i = 0; i < imglinks.Count; i++)
             {
@@ -182,7 +181,7 @@ namespace WebSpider
                     {
                         Console.WriteLine("开始下载：" + Path.GetFileName(imglinks[i]));
                         // Files with the same name overwrite each other within a category folder.
-                        wcDownloader.DownloadFile(imglinks[i], "C:/Users/Dalnoren/Pictures/爬虫抓图/" + response.saveDirectory + "/" + Path.GetFileName(imglinks[i]));
+                        wcDownloader.DownloadFile(imglinks[i], "C:/Users/Dalnoren/Pictures/爬虫抓图/" + picture.saveDirectory + "/" + Path.GetFileName(imglinks[i]));
                         Console.ForegroundColor = ConsoleColor.Yellow;
                         Console.WriteLine(Path.GetFileName(imglinks[i]) + "下载完毕");
                         Console.ForegroundColor = ConsoleColor.Green;
