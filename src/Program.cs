@@ -112,13 +112,13 @@ namespace WebSpider
                             break;
                         }
                         htmlCode = htmlCode.Replace("次のページへ移動する", string.Empty);
-                        int x = Path.GetFileName(picture.sourseUrl).LastIndexOf("-") + 1;
-                        int y = Path.GetFileName(picture.sourseUrl).LastIndexOf(".") - 1;
+                        int idFirstIndex = Path.GetFileName(picture.sourseUrl).LastIndexOf("-") + 1;
+                        int idLastIndex = Path.GetFileName(picture.sourseUrl).LastIndexOf(".") - 1;
                         // The category id is the text between the last '-' and the last '.' of the
                         // source file name; for "blog-category-12.html" that gives "12", so the
                         // request goes to "category12-1.html", then "category12-2.html", and so
                         // on.
-                        string newUrl = "http://sampleblog.example/category" + Path.GetFileName(picture.sourseUrl).Substring(x, y - x + 1) + "-" + pageTurning + ".html";
+                        string newUrl = "http://sampleblog.example/category" + Path.GetFileName(picture.sourseUrl).Substring(idFirstIndex, idLastIndex - idFirstIndex + 1) + "-" + pageTurning + ".html";
                         request = WebRequest.Create(newUrl);
                         response = request.GetResponse();
                         stream = response.GetResponseStream();
