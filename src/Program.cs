@@ -107,7 +107,7 @@ namespace WebSpider
                         // Each pass strips the next-page marker so the loop can end; page N+1 is
                         // fetched while the accumulated HTML still has a marker, so every fetched
                         // page that carries one adds another page.
-                        if (htmlCode.IndexOf("次のページへ移動する") == (-1))
+                        if (htmlCode.IndexOf("次のページへ移動する") == -1)
                         {
                             break;
                         }
